@@ -29,7 +29,7 @@ namespace DonMay
         public static readonly Color Green    = Color.FromArgb(46, 125, 50);
         public static readonly Color Red      = Color.FromArgb(192, 57, 43);
 
-        public static Font F(float size, FontStyle st) { return new Font("Segoe UI", size, st); }
+        public static Font F(float size, FontStyle st = FontStyle.Regular) { return new Font("Segoe UI", size, st); }
     }
 
     // ---------------------------------------------------------------
