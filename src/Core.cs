@@ -20,7 +20,8 @@ namespace DonMay
     {
         public const string Name  = "Dọn Máy Sao Mai";
         public const string Zalo = "Zalo 0900 000 000";
-        public const string Api = "https://don-may.example/api/activate";
+        // DONMAY_API, when set, points activation at another server (a stand-in on this machine).
+        public static string Api { get { return Environment.GetEnvironmentVariable("DONMAY_API") ?? "https://don-may.example/api/activate"; } }
 
         public static readonly Color Blue     = Color.FromArgb(21, 101, 192);
         public static readonly Color BlueSoft = Color.FromArgb(227, 240, 253);
