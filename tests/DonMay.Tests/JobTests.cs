@@ -25,11 +25,9 @@ namespace DonMay.Tests
 
         public void Dispose()
         {
-            foreach (string p in made) { if (IsLinkPath(p)) File.Delete(p); else if (Directory.Exists(p)) Directory.Delete(p, true); }
+            foreach (string p in made) { if (Disk.IsLink(p)) File.Delete(p); else Directory.Delete(p, true); }
             Directory.Delete(tmp, true);
         }
-
-        static bool IsLinkPath(string p) { return File.Exists(p) || (Directory.Exists(p) && Disk.IsLink(p)); }
 
         static object Call(string name, params object[] args)
         {
@@ -121,7 +119,7 @@ namespace DonMay.Tests
             string ro = Write(cache, "readonly", 10);
             File.SetAttributes(ro, FileAttributes.ReadOnly);
             Write(Path.Combine(cache, "sub", "deeper"), "c", 10);
-            string link = Link(Path.Combine(cache, "link"), outside);
+            Link(Path.Combine(cache, "link"), outside);
 
             Disk.Empty(cache);
 
