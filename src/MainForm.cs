@@ -320,7 +320,12 @@ namespace DonMay {
             Busy(true);
             long before = Disk.Free(@"C:\");
             Task.Run(delegate() {
-                foreach (MoveItem m in pick) MoveOne(m, drive);
+                // An error that MoveOne does not catch itself, such as a denied destination
+                // folder, ends only that item, so the window is always released below.
+                foreach (MoveItem m in pick) {
+                    try { MoveOne(m, drive); }
+                    catch (Exception ex) { Log("   ✖ " + m.Label + ": lỗi " + ex.Message); }
+                }
                 Log("Xong. Ổ C có thêm " + Disk.Gb(Math.Max(0, Disk.Free(@"C:\") - before)) + ".");
                 Busy(false);
                 BeginInvoke((Action)Scan);
