@@ -403,19 +403,30 @@ namespace DonMay
     internal static class Recycle
     {
         /// <summary>
-        /// The packing must match the native struct, and cbSize must be set before the call or the
+        /// The packing must match the native struct: packed in a 32-bit process (Pack = 4 gives the
+        /// same offsets), 8-byte aligned in a 64-bit one. cbSize must be set before the call or the
         /// query fails.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 4)]
         struct SHQUERYRBINFO { public int cbSize; public long i64Size; public long i64NumItems; }
+        [StructLayout(LayoutKind.Sequential, Pack = 8)]
+        struct SHQUERYRBINFO64 { public int cbSize; public long i64Size; public long i64NumItems; }
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         static extern int SHQueryRecycleBin(string root, ref SHQUERYRBINFO info);
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+        static extern int SHQueryRecycleBin(string root, ref SHQUERYRBINFO64 info);
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         static extern int SHEmptyRecycleBin(IntPtr hwnd, string root, uint flags);
 
         public static long Size()
         {
+            if (IntPtr.Size == 8)
+            {
+                SHQUERYRBINFO64 info64 = new SHQUERYRBINFO64();
+                info64.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO64));
+                return SHQueryRecycleBin(null, ref info64) != 0 ? 0 : info64.i64Size;
+            }
             SHQUERYRBINFO info = new SHQUERYRBINFO();
             info.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO));
             // A null root queries every drive. A failing HRESULT is reported as size 0.
