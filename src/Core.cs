@@ -421,6 +421,7 @@ namespace DonMay
 
         public static long Size()
         {
+            // A null root queries every drive. A failing HRESULT is reported as size 0.
             if (IntPtr.Size == 8)
             {
                 SHQUERYRBINFO64 info64 = new SHQUERYRBINFO64();
@@ -429,7 +430,6 @@ namespace DonMay
             }
             SHQUERYRBINFO info = new SHQUERYRBINFO();
             info.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO));
-            // A null root queries every drive. A failing HRESULT is reported as size 0.
             return SHQueryRecycleBin(null, ref info) != 0 ? 0 : info.i64Size;
         }
 
