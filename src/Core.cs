@@ -14,7 +14,7 @@ using Microsoft.Win32;
 namespace DonMay
 {
     // ---------------------------------------------------------------
-    // 1) THƯƠNG HIỆU + MÀU SẮC (một chỗ duy nhất, dễ chỉnh)
+    // THƯƠNG HIỆU + MÀU SẮC (một chỗ duy nhất, dễ chỉnh)
     // ---------------------------------------------------------------
     internal static class Brand
     {
@@ -34,7 +34,7 @@ namespace DonMay
     }
 
     // ---------------------------------------------------------------
-    // 2) KÍCH HOẠT — đối chiếu mã với máy chủ
+    // KÍCH HOẠT — đối chiếu mã với máy chủ
     // ---------------------------------------------------------------
     internal static class License
     {
@@ -218,7 +218,7 @@ namespace DonMay
     }
 
     // ---------------------------------------------------------------
-    // 4) TIỆN ÍCH Ổ ĐĨA / THƯ MỤC
+    // TIỆN ÍCH Ổ ĐĨA / THƯ MỤC
     // ---------------------------------------------------------------
     internal static class Disk
     {
