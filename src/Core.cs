@@ -317,7 +317,7 @@ namespace DonMay
                     FILE_BACKUP_SEMANTICS | FILE_FLAG_OPEN_REPARSE_POINT, IntPtr.Zero);
                 // On failure, the empty folder created above is removed so that no plain folder is
                 // left where the link was meant to be.
-                if (h == new IntPtr(-1)) { int e0 = Marshal.GetLastWin32Error(); try { Directory.Delete(link); } catch { } return "mở thư mục lỗi " + e0; }
+                if (h == new IntPtr(-1)) { int openErr = Marshal.GetLastWin32Error(); try { Directory.Delete(link); } catch { } return "mở thư mục lỗi " + openErr; }
                 int ret; bool ok = DeviceIoControl(h, FSCTL_SET_REPARSE_POINT, d, d.Length, IntPtr.Zero, 0, out ret, IntPtr.Zero);
                 // The error is captured before CloseHandle, which could overwrite the thread's
                 // last error.
