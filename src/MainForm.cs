@@ -40,8 +40,7 @@ namespace DonMay {
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             Controls.Add(root);
 
-            var header = new Label { Text = "Dọn Máy Tuyết Phan", Font = Brand.F(18, FontStyle.Bold), ForeColor = Brand.Blue, AutoSize = true, Margin = new Padding(0, 0, 0, 4) };
-            root.Controls.Add(header);
+            root.Controls.Add(new Label { Text = "Dọn Máy Tuyết Phan", Font = Brand.F(18, FontStyle.Bold), ForeColor = Brand.Blue, AutoSize = true, Margin = new Padding(0, 0, 0, 4) });
             drives = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, Margin = new Padding(0, 0, 0, 6) };
             root.Controls.Add(drives);
 
@@ -123,8 +122,7 @@ namespace DonMay {
                 bool low = d.AvailableFreeSpace < 10L * 1024 * 1024 * 1024;
                 var p = new Panel { Width = 270, Height = 54, Margin = new Padding(0, 0, 12, 0) };
                 p.Controls.Add(new Label { Text = "Ổ " + d.Name.TrimEnd('\\') + "  trống " + Disk.Gb(d.AvailableFreeSpace) + " / " + Disk.Gb(d.TotalSize), AutoSize = true, Location = new Point(0, 0), Font = Brand.F(10, FontStyle.Bold), ForeColor = low ? Brand.Red : Brand.Ink });
-                var bar = new ProgressBar { Value = (int)Math.Max(0, Math.Min(100, used)), Location = new Point(0, 26), Size = new Size(260, 16) };
-                p.Controls.Add(bar);
+                p.Controls.Add(new ProgressBar { Value = (int)Math.Max(0, Math.Min(100, used)), Location = new Point(0, 26), Size = new Size(260, 16) });
                 drives.Controls.Add(p);
                 // Drives whose name starts with C are never offered as targets. Each entry begins
                 // with the two-character drive such as "D:", which MoveSelected cuts back out.
